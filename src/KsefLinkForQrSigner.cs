@@ -63,7 +63,7 @@ public class KsefLinkForQrSigner
 
             ISigner signer;
             // Any key that is not EC, including an unsupported type, takes the RSA-PSS path.
-            if (privateKey is Org.BouncyCastle.Crypto.Parameters.ECPrivateKeyParameters)
+            if (privateKey is ECPrivateKeyParameters)
             {
                 // PLAIN-ECDSA produces the raw fixed-length r||s signature rather than a
                 // DER-encoded one.
